@@ -117,8 +117,8 @@ namespace HermesNativeHost
         }
 
         /// <summary>
-        /// Splits on '|'. Segments ended by a pipe are passed through trim and skipped if empty, so
-        /// "A.com||b.com" yields "a.com" and "b.com". A null argument throws at domains.Length.
+        /// Splits on '|'. Each segment, the last one too, is passed through trim and skipped if empty,
+        /// so "A.com|| B.com" yields "a.com" and "b.com". A null argument throws at domains.Length.
         /// </summary>
         private void LoadDomains(string domains)
         {
@@ -143,6 +143,7 @@ namespace HermesNativeHost
                     d += c.ToString();
                 }
             }
+            d = trim(d);
             if (d.Length > 0)
             {
                 this.domains.Add(d);

@@ -44,7 +44,7 @@ namespace PasswordInputProtection
 
         private bool missingPin = false;
 
-        private DigitalSignatureError lastError = DigitalSignatureError.DSE_NoError;
+        private DigitalSignatureError lastError = DigitalSignatureError.NO_ERROR_DS;
         private Int64 lastLowLevelError = 0;
         private string lastErrorMessage = String.Empty;
 
