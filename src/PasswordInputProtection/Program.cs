@@ -248,6 +248,7 @@ namespace PasswordInputProtection
                     newValue = CreateNativeMessage(ECHO_COMMAND, false, commandObj["message"].ToString(), commandObj["portClientName"].ToString());
                     break;
                 case EXIT_HOST_COMMAND:
+                    newValue = CreateNativeMessage(EXIT_HOST_COMMAND, false, "ok", commandObj["portClientName"].ToString());
                     Application.Exit();
                     break;
                 default:
