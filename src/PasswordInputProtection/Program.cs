@@ -284,7 +284,7 @@ namespace PasswordInputProtection
 
             var object2Return = new
             {
-                command = 7,
+                command = DELETE_PIN_CHAR_COMMAND,
                 error = ((uint)lastError == 0 ? false : true),
                 message = lastErrorMessage,
                 errType = (int)lastError,
@@ -322,7 +322,7 @@ namespace PasswordInputProtection
 
             var object2Return = new
             {
-                command = 6,
+                command = ADD_PIN_CHAR_COMMAND,
                 error = ((uint)lastError == 0 ? false : true),
                 message = lastErrorMessage,
                 errType = (int)lastError,
