@@ -285,7 +285,7 @@ namespace PasswordInputProtection
             var object2Return = new
             {
                 command = DELETE_PIN_CHAR_COMMAND,
-                error = ((uint)lastError == 0 ? false : true),
+                error = lastError != DigitalSignatureError.NO_ERROR_DS,
                 message = lastErrorMessage,
                 errType = (int)lastError,
                 errLowLevel = lastLowLevelError,
@@ -323,7 +323,7 @@ namespace PasswordInputProtection
             var object2Return = new
             {
                 command = ADD_PIN_CHAR_COMMAND,
-                error = ((uint)lastError == 0 ? false : true),
+                error = lastError != DigitalSignatureError.NO_ERROR_DS,
                 message = lastErrorMessage,
                 errType = (int)lastError,
                 errLowLevel = lastLowLevelError,
@@ -379,7 +379,7 @@ namespace PasswordInputProtection
             var object2Return = new
             {
                 command = GET_CERTIFICATE_COMMAND,
-                error = ((uint)lastError == 0 ? false : true),
+                error = lastError != DigitalSignatureError.NO_ERROR_DS,
                 message = lastErrorMessage,
                 errType = (int)lastError,
                 errLowLevel = lastLowLevelError,
@@ -426,7 +426,7 @@ namespace PasswordInputProtection
             var object2Return = new
             {
                 command = LIST_CERTIFICATES_COMMAND,
-                error = ((uint)lastError == 0 ? false : true),
+                error = lastError != DigitalSignatureError.NO_ERROR_DS,
                 message = lastErrorMessage,
                 errType = (int)lastError,
                 errLowLevel = lastLowLevelError,
@@ -477,7 +477,7 @@ namespace PasswordInputProtection
             var object2Return = new
             {
                 command = SIGN_PKCS1_COMMAND,
-                error = ((uint)lastError == 0 ? false : true),
+                error = lastError != DigitalSignatureError.NO_ERROR_DS,
                 message = lastErrorMessage,
                 errType = (int)lastError,
                 errLowLevel = lastLowLevelError,
