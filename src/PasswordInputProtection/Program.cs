@@ -151,9 +151,9 @@ namespace PasswordInputProtection
                         continue;
                     }
 
-                    string certificateUpper = cert.Subject;
+                    string subject = cert.Subject;
 
-                    if (!certificateUpper.ToUpper().Contains("(AUTENTICACION)") && !certificateUpper.ToUpper().Contains("[A]"))
+                    if (!subject.ToUpper().Contains("(AUTENTICACION)") && !subject.ToUpper().Contains("[A]"))
                     {
 
                         certificatesList.Add(cert.Subject);
