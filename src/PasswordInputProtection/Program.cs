@@ -202,8 +202,8 @@ namespace PasswordInputProtection
             Log(String.Format("Received message '{0}' with value '{1}'", message, value));
 
 
-            JavaScriptSerializer jsses = new JavaScriptSerializer();
-            var commandObj = (IDictionary<string, object>)jsses.DeserializeObject(value);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            var commandObj = (IDictionary<string, object>)serializer.DeserializeObject(value);
 
             int command = UNKNOWN_COMMAND;
             if (!int.TryParse(commandObj["command"].ToString(), out command))
